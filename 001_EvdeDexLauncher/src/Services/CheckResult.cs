@@ -1,0 +1,15 @@
+using EvdeDex.Licensing;
+
+namespace EvdeDex.Launcher.Services;
+
+/// <summary>
+/// A repairable finding: a plain statement, a result, and optionally the one
+/// action that repairs it.
+/// </summary>
+public sealed record CheckResult(
+    string Title,
+    CheckStatus Status,
+    string Detail,
+    FixAction Fix = FixAction.None,
+    string FixLabel = "",
+    FormatInfo? Format = null);

@@ -1,0 +1,3 @@
+namespace EvdeDex.Licensing;
+
+public sealed record ActivationResult(bool Success, bool RequiresElevation, string? Error);
