@@ -1,5 +1,6 @@
 namespace EvdeDex.Licensing;
 
+/// <summary>The states the shell extension can resolve on its side from the same machine facts.</summary>
 public enum EntitlementKind
 {
     Licensed,
@@ -7,6 +8,18 @@ public enum EntitlementKind
     Expired,
 }
 
+/// <summary>
+/// Resolved entitlement for the launcher and trial prompt. Machine-local: the shell extension
+/// reads the same registry inputs independently.
+/// </summary>
+/// <param name="Kind">Licensed, trialing, or expired.</param>
+/// <param name="DaysLeft">Days remaining while trialing.</param>
+/// <param name="PurchaseUrl">
+/// Storefront link for the preview button once the trial is up.
+/// </param>
+/// <param name="LicensedVia">
+/// When set, the format is licensed through another product's converter.
+/// </param>
 public sealed record EntitlementState(EntitlementKind Kind, int DaysLeft, string PurchaseUrl, string? LicensedVia = null)
 {
     public bool AllowsPreview => Kind is EntitlementKind.Licensed or EntitlementKind.Trial;

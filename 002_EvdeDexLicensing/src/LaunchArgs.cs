@@ -2,6 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace EvdeDex.Licensing;
 
+/// <summary>What the launcher was asked to do with no file behind it.</summary>
 public enum LaunchMode { Preview, Activate, EnterKey, Buy, RemoveLeftovers, Settings, Takeover, Fix, Welcome }
 
 public sealed record LaunchRequest(

@@ -51,7 +51,7 @@ public sealed class WebsiteEntitlement
         var converter = format.Converters.FirstOrDefault(ConverterLicensed);
         return converter == null
             ? state
-            : new EntitlementState(EntitlementKind.Licensed, 0, null, ConverterName: converter.Name);
+            : new EntitlementState(EntitlementKind.Licensed, 0, null, LicensedVia: converter.Name);
     }
 
     private static bool ConverterLicensed(ConverterSource converter)

@@ -2,6 +2,10 @@ using EvdeDex.Licensing;
 
 namespace EvdeDex.Launcher.Services;
 
+public enum CheckStatus { Ok, Info, Warning, Problem }
+
+public enum FixAction { None, Repair, ShowThumbnails, ShowPreviewHandlers, RemovePolicy, Unblock, RemoveLeftovers, TakeOver, PreviewPane, LargeIcons, ClearCache, OpenLog, Buy }
+
 /// <summary>
 /// A repairable finding: a plain statement, a result, and optionally the one
 /// action that repairs it.

@@ -5,6 +5,8 @@ using EvdeDex.Licensing;
 
 namespace EvdeDex.Launcher.Services;
 
+public enum TakeoverResult { Done, Cancelled, Failed }
+
 /// <summary>
 /// Replaces handlers another app registered for a format's extensions with this app's own, and
 /// puts them back. The format's shell library does the work and records each handler it replaces,

@@ -4,6 +4,8 @@ using EvdeDex.Licensing;
 
 namespace EvdeDex.Launcher.Services;
 
+public enum FeatureChangeResult { Applied, Cancelled, Failed }
+
 /// <summary>
 /// Turns this product's MSI features on and off through its installed ProductCode. Each format
 /// is a feature, so one msiexec pass changes any set of them.

@@ -95,7 +95,7 @@ public sealed class Troubleshooter
         EntitlementState state = _entitlement.Current;
         // Counts formats held under a paid licence, so the status text can reflect a partial
         // purchase.
-        int paid = _entitlement.PerFormat().Count(p => p.Entitlement.Kind == EntitlementKind.Licensed);
+        int paid = _entitlement.PerFormat().Count(p => p.State.Kind == EntitlementKind.Licensed);
         var status = StatusText.ForProduct(_profile, state, paid);
         return state.Kind switch
         {

@@ -3,6 +3,8 @@ using System.Windows.Controls;
 
 namespace EvdeDex.Launcher.Views;
 
+public enum ExplorerHint { Thumbnails, PreviewPane }
+
 public partial class ExplorerCoach : UserControl
 {
     public static readonly DependencyProperty HintProperty = DependencyProperty.Register(

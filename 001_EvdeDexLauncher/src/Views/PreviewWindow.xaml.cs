@@ -118,7 +118,7 @@ public partial class PreviewWindow : Window
             new("Size", FormatFileSize(file.Length)),
             new("Modified", file.LastWriteTime.ToString("g")),
         };
-        rows.AddRange(result.Details.Select(d => new DetailRow(d.Name, d.Value)));
+        rows.AddRange(result.Details);
         DetailsList.ItemsSource = rows;
 
         LoadingPanel.Visibility = Visibility.Collapsed;
@@ -286,7 +286,7 @@ public partial class PreviewWindow : Window
                     : $"Trial: {_state.DaysLeft} days left";
                 EntitlementAction.Text = "Buy a license";
                 break;
-            case EntitlementKind.TrialExpired:
+            case EntitlementKind.Expired:
                 EntitlementStrip.Visibility = Visibility.Visible;
                 EntitlementText.Text = "Trial ended";
                 EntitlementAction.Text = "Buy a license";
@@ -381,7 +381,7 @@ public partial class PreviewWindow : Window
         // With several pages, the copy is the first visible page. That page may not be rendered
         // yet or may have been released, which leaves source null.
         BitmapSource? source = _pages.Count > 0
-            ? _pages[Math.Min(_firstVisible, _pages.Count - 1)].Image
+            ? _pages[Math.Min(_firstVisible, _pages.Count - 1)].Image as BitmapSource
             : PreviewImage.Source as BitmapSource;
         if (source == null)
             return;

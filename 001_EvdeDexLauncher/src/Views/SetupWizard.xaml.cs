@@ -24,7 +24,7 @@ public partial class SetupWizard : Window
         // steps.
         BackButton.Visibility = first ? Visibility.Hidden : Visibility.Visible;
         NextButton.Content = first ? "Next" : "Open File Explorer";
-        Coach.Hint = first ? ExplorerHint.ChangeView : ExplorerHint.PreviewPane;
+        Coach.Hint = first ? ExplorerHint.Thumbnails : ExplorerHint.PreviewPane;
 
         if (first)
         {
