@@ -58,12 +58,12 @@ public partial class LicenseKeyWindow : Window
     /// </summary>
     public static async Task<bool> ClaimPendingAsync(Window owner)
     {
-        // Trial entitlements drop any pending purchase instead of claiming it, and this method
-        // then reports false.
+        // A product that is licensed already drops any pending purchase instead of claiming it, and
+        // this method then reports false.
         if (!App.Purchases.HasPending)
             return false;
 
-        if (App.Entitlement!.Current.Kind == EntitlementKind.Trial)
+        if (App.Entitlement!.Current.Kind == EntitlementKind.Licensed)
         {
             App.Purchases.Clear();
             return false;
