@@ -26,15 +26,7 @@ public partial class App
                 Shutdown(Entitlement.ActivateLicense(request.ActivateKey ?? "").Success ? 0 : 1);
                 return;
             case LaunchMode.RemoveLeftovers:
-                try
-                {
-                    HandlerConflicts.RemoveLeftovers(Profile.Formats);
-                    Shutdown(0);
-                }
-                catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException)
-                {
-                    Shutdown(1);
-                }
+                Shutdown(new Troubleshooter(Profile, Entitlement).ApplyForAllUsers("leftovers") ? 0 : 1);
                 return;
             case LaunchMode.Takeover:
                 var format = Profile.Formats.FirstOrDefault(f =>
