@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
 
@@ -61,6 +62,17 @@ public static class ThemeService
         resources[SystemColors.WindowBrushKey] = Brush(dark ? "#202020" : "#FFFFFF");
         resources[SystemColors.WindowTextBrushKey] = Brush(dark ? "#FFFFFF" : "#000000");
         resources[SystemColors.ControlTextBrushKey] = Brush(dark ? "#FFFFFF" : "#000000");
+        if (dark)
+        {
+            var button = new Style(typeof(Button));
+            button.Setters.Add(new Setter(Control.BackgroundProperty, Brush("#2D2D2D")));
+            button.Setters.Add(new Setter(Control.BorderBrushProperty, Brush("#707070")));
+            resources[typeof(Button)] = button;
+        }
+        else
+        {
+            resources.Remove(typeof(Button));
+        }
     }
 
     private static bool WindowsAppsDark()
