@@ -150,7 +150,8 @@ namespace EvdeDex.Launcher.Services
                 }
                 catch (System.Runtime.InteropServices.COMException)
                 {
-                    return false;
+                    // A window mid-navigation or closing is skipped; a later one may still match.
+                    continue;
                 }
             }
             return false;

@@ -46,9 +46,8 @@ public static class HandlerTakeover
     {
       using var process = Process.Start(psi);
       if (process == null) return TakeoverResult.Failed;
-      // Waits at most a minute.
-      process.WaitForExit(60000);
-      return process.ExitCode == 0 ? TakeoverResult.Done : TakeoverResult.Failed;
+      // Waits at most a minute; a copy still running then counts as failed.
+      return process.WaitForExit(60000) && process.ExitCode == 0 ? TakeoverResult.Done : TakeoverResult.Failed;
     }
     catch (System.ComponentModel.Win32Exception) { return TakeoverResult.Cancelled; } // UAC declined
   }
@@ -62,10 +61,15 @@ public static class HandlerTakeover
     {
       // The export lives in the format's shell library. A missing or wrong-architecture DLL, or
       // one without the export, reports failure instead of throwing.
-      var ptr = NativeLibrary.GetExport(NativeLibrary.Load(RendererService.ShellDllPath(format)), "EvdeDex_SetTakeover");
-      var set = Marshal.GetDelegateForFunctionPointer<SetTakeoverFn>(ptr);
-      // A negative return is treated as failure, so any zero or positive result counts as success.
-      return set(format.Id, take ? 1 : 0, machine ? 1 : 0) >= 0;
+      var library = NativeLibrary.Load(RendererService.ShellDllPath(format));
+      try
+      {
+        var ptr = NativeLibrary.GetExport(library, "EvdeDex_SetTakeover");
+        var set = Marshal.GetDelegateForFunctionPointer<SetTakeoverFn>(ptr);
+        // A negative return is treated as failure, so any zero or positive result counts as success.
+        return set(format.Id, take ? 1 : 0, machine ? 1 : 0) >= 0;
+      }
+      finally { NativeLibrary.Free(library); }
     }
     catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException)
     { return false; }

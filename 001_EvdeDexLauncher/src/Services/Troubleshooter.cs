@@ -658,8 +658,8 @@ public sealed class Troubleshooter
 
             // The elevated copy of this program reports success only through its exit code, so
             // ApplyForAllUsers' result must reach the exit code of the "--fix" run.
-            p.WaitForExit(60000);
-            return p.ExitCode == 0;
+            // A copy still running after one minute counts as failed.
+            return p.WaitForExit(60000) && p.ExitCode == 0;
         }
         catch (System.ComponentModel.Win32Exception)
         {

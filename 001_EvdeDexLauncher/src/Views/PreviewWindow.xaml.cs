@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
@@ -35,7 +36,7 @@ public partial class PreviewWindow : Window
     /// </summary>
     private readonly string _renderDir = Path.Combine(
         RendererService.TempDirectory(), $"pages_{Environment.ProcessId}_{Guid.NewGuid():N}");
-    private readonly List<PageItem> _pages = new();
+    private readonly ObservableCollection<PageItem> _pages = new();
     private readonly HashSet<int> _pending = new();
     private readonly SemaphoreSlim _renderGate = new(1, 1);
     private readonly CancellationTokenSource _closing = new();

@@ -217,9 +217,8 @@ public partial class SettingsWindow : Window
       { UseShellExecute = true, Verb = "runas" };
       // Starting with the runas verb throws Win32Exception when the elevation prompt is declined.
       using var p = Process.Start(info);
-      // Waits at most one minute; if the child is still running, reading ExitCode throws.
-      p?.WaitForExit(60000);
-      MaintenanceStatus.Text = p?.ExitCode == 0
+      // Waits at most one minute; a child still running then counts as not removed.
+      MaintenanceStatus.Text = p?.WaitForExit(60000) == true && p.ExitCode == 0
           ? "Leftover entries removed. Refresh open folders (F5) to see thumbnails."
           : "The leftover entries could not be removed.";
     }

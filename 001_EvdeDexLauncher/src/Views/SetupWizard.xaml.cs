@@ -73,5 +73,5 @@ public static class ExplorerFolders
         Process.Start(new ProcessStartInfo("explorer.exe", Environment.GetFolderPath(Environment.SpecialFolder.MyPictures))
         {
             UseShellExecute = true,
-        });
+        })?.Dispose();
 }
