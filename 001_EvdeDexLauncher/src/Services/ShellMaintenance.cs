@@ -12,7 +12,7 @@ namespace EvdeDex.Launcher.Services;
 public static class ShellMaintenance
 {
     public static void OpenUrl(string url) =>
-        Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
 
     /// <summary>The first folder the previewer's shell.log is read from.</summary>
     public static string LogFolder(ProductProfile profile) =>
@@ -21,7 +21,7 @@ public static class ShellMaintenance
     public static void OpenFolder(string folder)
     {
         Directory.CreateDirectory(folder);
-        Process.Start(new ProcessStartInfo("explorer.exe", "\"" + folder + "\"") { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo("explorer.exe", "\"" + folder + "\"") { UseShellExecute = true })?.Dispose();
     }
 
     /// <summary>
@@ -50,6 +50,6 @@ public static class ShellMaintenance
             }
         }
         ThumbnailCache.Clear();
-        Process.Start(new ProcessStartInfo("explorer.exe") { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo("explorer.exe") { UseShellExecute = true })?.Dispose();
     }
 }

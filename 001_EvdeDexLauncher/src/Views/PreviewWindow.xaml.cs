@@ -404,7 +404,7 @@ public partial class PreviewWindow : Window
             Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + _filePath + "\"")
             {
                 UseShellExecute = true,
-            });
+            })?.Dispose();
         }
         catch (Win32Exception)
         {
