@@ -144,7 +144,7 @@ namespace EvdeDex.Launcher.Services
                     }
                     dynamic document = ((dynamic)window).Document;
                     // The view mode is set before the size, so the icon size applies to icon view.
-                    document.CurrentViewMode = 1;
+                    document.CurrentViewMode = ModeIcon;
                     document.IconSize = 96;
                     return true;
                 }

@@ -107,7 +107,7 @@ public static class HandlerTakeover
 
   private static bool Wanted(RegistryKey root, string formatId)
   {
-    using var wanted = root.OpenSubKey(@"SOFTWARE\LandeBex\EvdeDex\Takeover\Wanted");
+    using var wanted = root.OpenSubKey(StateKey + @"\Wanted");
     return wanted?.GetValue(formatId) is int v && v != 0;
   }
 

@@ -331,7 +331,7 @@ public sealed class Troubleshooter
     private CheckResult RecentErrors()
     {
         DateTime since = DateTime.Now.AddDays(-7);
-        var lines = LogLines().Where(l => l.Item1 >= since).Select(l => l.line).ToList();
+        var lines = LogLines().Where(l => l.when >= since).Select(l => l.line).ToList();
         int cpFailed = lines.Count(l => l.Contains("CreateProcess failed", StringComparison.OrdinalIgnoreCase));
         int missing = lines.Count(l => l.Contains("Renderer missing", StringComparison.OrdinalIgnoreCase));
         // The leading colon and space narrow the match to the previewer's timeout message and
@@ -377,7 +377,7 @@ public sealed class Troubleshooter
     {
         try
         {
-            string root = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData))!;
+            string? root = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
             if (root is null)
             {
                 // With no readable root, free space is not checked and the result reads as Ok.
@@ -444,7 +444,7 @@ public sealed class Troubleshooter
                 // Remembers whether any warnings came before the success line, so the cache hint
                 // is offered only when nothing else explains a plain icon.
                 int warnings = findings.Count;
-                findings.Insert(0, $"This app can show this file" + (result.Kind.Length > 0 ? $" ({result.Kind})" : "") + ".");
+                findings.Insert(0, "This app can show this file" + (result.Kind.Length > 0 ? $" ({result.Kind})" : "") + ".");
                 findings.AddRange(result.Details.Select(d => $"{d.Label}: {d.Value}"));
                 // When the file has no saved preview, the format's own hint replaces the cache
                 // hint.
@@ -809,9 +809,9 @@ public sealed class Troubleshooter
 
             foreach (string raw in text.Split('\n'))
             {
-                if (ParseLogLine(raw) is var parsed && parsed is not null)
+                if (ParseLogLine(raw) is { } parsed)
                 {
-                    yield return parsed.Value;
+                    yield return parsed;
                 }
             }
         }
