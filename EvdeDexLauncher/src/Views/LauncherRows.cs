@@ -6,21 +6,21 @@ using EvdeDex.Licensing;
 
 namespace EvdeDex.Launcher.Views;
 
-// The launcher window's row records: one per line in the Explorer-previews
-// list, the handler purchase note, the troubleshooting list and the software
+// The launcher window's row records: one per line in the open-folders
+// list, the handler notes, the troubleshooting list and the software
 // credits. Each exposes display-ready properties so the XAML binds straight
 // to them.
 
 /// <summary>
-/// One line in the "Explorer previews" list: a format, which preview owns it,
-/// a note explaining the odd cases, and a fix button where there is one.
+/// One line in the "Open folders" list: an Explorer window, its view, whether
+/// that view shows thumbnails, and a Use large icons button where it does not.
 /// </summary>
-/// <param name="Folder">What the entry looks like.</param>
-/// <param name="View">The owner of the format.</param>
-/// <param name="Note">An explanation when a handler is taking the format, else empty.</param>
+/// <param name="Folder">The window's folder name.</param>
+/// <param name="View">The window's view, as ExplorerState.Describe names it.</param>
+/// <param name="Note">Whether thumbnails show in this view.</param>
 /// <param name="Dot">A traffic-light blob saying how good the answer is.</param>
-/// <param name="FixVisibility">Hidden unless this entry is worth a fix button.</param>
-/// <param name="LocationUrl">URL of the line item's image.</param>
+/// <param name="FixVisibility">Hidden unless the view shows no thumbnails.</param>
+/// <param name="LocationUrl">The window's location URL, which the button switches.</param>
 public sealed record ExplorerViewRow(
     string Folder,
     string View,
@@ -31,8 +31,8 @@ public sealed record ExplorerViewRow(
 
 /// <summary>
 /// The line that appears once a handler (a shell add-on) is in the picture: its
-/// purchase note, and, for a format it handles, a toggle to give the format
-/// back to Explorer.
+/// note, and, for a format it handles, a toggle that takes the format over
+/// or gives it back to the app that had it.
 /// </summary>
 public sealed record HandlerNoteRow(
     string Text,
@@ -41,7 +41,7 @@ public sealed record HandlerNoteRow(
     bool TakenOver = false)
 {
     /// <summary>
-    /// Only a row built with a format gets the toggle; a plain purchase note leaves Format null and
+    /// Only a row built with a format gets the toggle; a plain note leaves Format null and
     /// the switch collapsed.
     /// </summary>
     public Visibility SwitchVisibility =>
