@@ -785,7 +785,7 @@ public sealed class Troubleshooter
         // places are read.
         string[] roots =
         {
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), name),
+            ShellMaintenance.LogFolder(_profile),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "AppData", "LocalLow", name),
         };
         // The rotated file is read before the current one so lines come out oldest first; missing
